@@ -169,7 +169,7 @@ namespace MobileBaseCommon.Socket
                 int receiveSize = socket.EndReceive(ar);
                 if (receiveSize <= 0)
                 {
-                    CloseSocket(SocketError.NoRecovery);
+                    CloseSocket(socket, SocketError.NoRecovery);
                     return;
                 }
                 //消息处理接收
@@ -187,7 +187,7 @@ namespace MobileBaseCommon.Socket
 
             catch
             {
-                CloseSocket(SocketError.NoRecovery);
+                CloseSocket(socket, SocketError.NoRecovery);
                 return;
             }
 
@@ -264,7 +264,17 @@ namespace MobileBaseCommon.Socket
             }
             catch
             {
-                CloseSocket(SocketError.OperationAborted);
+                CloseSocket(socket, SocketError.OperationAborted);
+            }
+        }
+
+        //只关闭回调所属的连接: 已关闭连接的回调不能关掉重连后的新连接
+        private void CloseSocket(System.Net.Sockets.Socket socket, SocketError error)
+        {
+            lock (this)
+            {
+                if (socket == m_socket)
+                    CloseSocket(error);
             }
         }
 
