@@ -39,7 +39,6 @@ namespace MobileBaseCommon.zlib
         public void finish()
         {
             byte[] data = m_in.ToArray();
-            m_in.SetLength(0);
             if (m_compress)
             {
                 m_out.WriteByte(0x78);
