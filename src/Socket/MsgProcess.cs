@@ -213,7 +213,7 @@ namespace MobileBaseCommon.Socket
         /// <returns></returns>
         public static uint HiUint(Int64 i)
         {
-            return Convert.ToUInt32(i >> 32);
+            return Convert.ToUInt32((i >> 32) & 0xFFFFFFFF);
         }
 
         public static ushort HiUshot(UInt32 i)
@@ -251,7 +251,7 @@ namespace MobileBaseCommon.Socket
         }
         public static Int64 Merge(Int32 high, Int32 low)
         {
-            return (Convert.ToInt64(high) << 32) + (Int64)low;
+            return (Convert.ToInt64(high) << 32) + (Int64)(UInt32)low;
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace MobileBaseCommon.Socket
 
         public static int Merge(short high, short low)
         {
-            return (Convert.ToInt32(high) << 16) + Convert.ToInt32(low);
+            return (Convert.ToInt32(high) << 16) + Convert.ToInt32((UInt16)low);
         }
         #endregion
 

@@ -95,12 +95,15 @@ namespace MobileBaseCommon.Tests
             long value = 0x123456789ABCDEF0;
             Assert.Equal(0x9ABCDEF0u, MsgProcess.LowUint(value));
             Assert.Equal(0x12345678u, MsgProcess.HiUint(value));
+            Assert.Equal(0xFFFFFFFFu, MsgProcess.HiUint(-1));
             Assert.Equal((ushort)0x1234, MsgProcess.HiUshot(0x12345678u));
             Assert.Equal(0x123456789ABCDEF0ul, MsgProcess.Merge(0x12345678u, 0x9ABCDEF0u));
             Assert.Equal(0x0000000100000002L, MsgProcess.Merge(1, 2));
+            Assert.Equal(0x00000001FFFFFFFEL, MsgProcess.Merge(1, -2));
             Assert.Equal(0x12345678u, MsgProcess.Merge((ushort)0x1234, (ushort)0x5678));
             Assert.Equal((ushort)0x1234, MsgProcess.Merge((byte)0x12, (byte)0x34));
             Assert.Equal(0x00010002, MsgProcess.Merge((short)1, (short)2));
+            Assert.Equal(0x0001FFFE, MsgProcess.Merge((short)1, (short)-2));
         }
 
         [Fact]
