@@ -107,6 +107,7 @@ namespace MobileBaseCommon.Socket
                 m_boConnectEvent = true;
                 m_receiveLoopBuffer.Clear();
                 m_sendLoopBuffer.Clear();
+                Interlocked.Exchange(ref m_sendState, 0);
                 m_socket = new System.Net.Sockets.Socket(m_ipEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 m_connectEventArgs.AcceptSocket = m_socket;
                 if (!m_socket.ConnectAsync(m_connectEventArgs))
@@ -224,6 +225,8 @@ namespace MobileBaseCommon.Socket
                 lock (m_sendLoopBuffer)
                 {
                     buf = m_sendLoopBuffer.GetBuf();
+                    if (buf == null || buf.Length == 0)
+                        Interlocked.Exchange(ref m_sendState, 0);
                 }
 
                 if(buf != null)
@@ -249,17 +252,16 @@ namespace MobileBaseCommon.Socket
             {
                 socket.EndSend(ar);
                 byte[] buf=null;
+                //取数据和清发送标志在同一把锁内, 其他线程放入的数据不会漏发
                 lock (m_sendLoopBuffer)
                 {
                     buf = m_sendLoopBuffer.GetBuf();
+                    if (buf == null || buf.Length == 0)
+                        Interlocked.Exchange(ref m_sendState, 0);
                 }
                 if (buf != null && buf.Length > 0)
                 {
                     m_socket.BeginSend(buf, 0, buf.Length, SocketFlags.None, SendComplete, m_socket);
-                }
-                else
-                {
-                    Interlocked.Exchange(ref m_sendState, 0);
                 }
             }
             catch

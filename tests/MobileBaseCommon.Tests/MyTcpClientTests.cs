@@ -32,6 +32,13 @@ namespace MobileBaseCommon.Tests
         }
     }
 
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class stHugeCmd : stCmdBase
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8 << 20)]
+        public byte[] data = new byte[8 << 20];
+    }
+
     public class MyTcpClientTests
     {
         private sealed class Session
@@ -111,11 +118,16 @@ namespace MobileBaseCommon.Tests
         [Fact]
         public void ReConnectsToAnotherServerByHostName()
         {
-            TcpListener first = EchoServer.Program.Listen(0);
+            // The first server reads nothing, so the huge command is still being sent when the socket closes.
+            TcpListener first = new TcpListener(IPAddress.Loopback, 0);
+            first.Server.ReceiveBufferSize = 4096;
+            first.Start();
             TcpListener second = EchoServer.Program.Listen(0);
             Session session = new Session("127.0.0.1", PortOf(first));
             session.Client.Connect();
             Assert.True(session.Connected.Wait(5000));
+            session.Client.Send(new stHugeCmd(), false);
+            Thread.Sleep(300);
             session.Client.CloseSocket();
 
             session.Connected.Reset();
