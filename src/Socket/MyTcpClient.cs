@@ -65,19 +65,20 @@ namespace MobileBaseCommon.Socket
         public MyTcpClient(string host, int port, int buffersize = 1024*8)
         {
             IPAddress ipaddress = ParseAddress(host);
+            //解析不了的地址也要建好缓冲区, 以便之后ReConnect
+            m_receiveBuffer = new byte[buffersize];
+            m_receiveLoopBuffer = new LoopBuff(buffersize);
+            m_sendLoopBuffer = new LoopBuff(buffersize);
+            m_connectEventArgs = new SocketAsyncEventArgs();
+            m_connectEventArgs.UserToken = null;
+            m_connectEventArgs.Completed +=
+             new EventHandler<SocketAsyncEventArgs>(ProcessConnect);
             if(ipaddress != null)
             {
-                 m_receiveBuffer = new byte[buffersize];
-                 m_receiveLoopBuffer = new LoopBuff(buffersize);
-                 m_sendLoopBuffer = new LoopBuff(buffersize);
                  m_host = host;
                  m_port = port;
                  m_ipEndPoint = new IPEndPoint(ipaddress, port);
-                 m_connectEventArgs = new SocketAsyncEventArgs();
-                 m_connectEventArgs.UserToken = null;
                  m_connectEventArgs.RemoteEndPoint = m_ipEndPoint;
-                m_connectEventArgs.Completed +=
-                 new EventHandler<SocketAsyncEventArgs>(ProcessConnect);
 
             }
         }
@@ -102,7 +103,7 @@ namespace MobileBaseCommon.Socket
  
         public void Connect()
         {
-            if (Connected == false && m_boConnectEvent == false)
+            if (Connected == false && m_boConnectEvent == false && m_ipEndPoint != null)
             {
                 m_boConnectEvent = true;
                 m_receiveLoopBuffer.Clear();

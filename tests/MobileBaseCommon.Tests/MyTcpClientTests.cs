@@ -142,6 +142,18 @@ namespace MobileBaseCommon.Tests
         }
 
         [Fact]
+        public void ReConnectsAfterAHostThatDidNotResolve()
+        {
+            TcpListener server = EchoServer.Program.Listen(0);
+            Session session = new Session("no-such-host.invalid", PortOf(server));
+            session.Client.Connect();
+            session.Client.ReConnect("127.0.0.1", PortOf(server));
+            Assert.True(session.Connected.Wait(5000));
+            session.Client.CloseSocket();
+            server.Stop();
+        }
+
+        [Fact]
         public void ConnectWhereNothingListensRaisesDisconnected()
         {
             TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
