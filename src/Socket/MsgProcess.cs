@@ -42,28 +42,28 @@ namespace MobileBaseCommon.Socket
         private static MemoryStream DecompressStream(Stream SourceStream)
         {
             MemoryStream outstream = new MemoryStream();
-            ZOutputStream InputStream =
+            ZOutputStream zStream =
                 new ZOutputStream(outstream);
-            CopyStream(SourceStream, InputStream);
-            InputStream.finish();
+            CopyStream(SourceStream, zStream);
+            zStream.finish();
             return outstream;
         }
 
         private static MemoryStream DecompressStream(Stream SourceStream, int maxLength)
         {
             MemoryStream outstream = new MemoryStream();
-            ZOutputStream InputStream =
+            ZOutputStream zStream =
                 new ZOutputStream(outstream);
             byte[] Data = new byte[512];
             int Len = 0;
             while ((Len = SourceStream.Read(Data, 0, Data.Length)) > 0)
             {
-                InputStream.Write(Data, 0, Len);
+                zStream.Write(Data, 0, Len);
                 if (outstream.Length > maxLength)
                     throw new InvalidDataException();
             }
-            InputStream.Flush();
-            InputStream.finish();
+            zStream.Flush();
+            zStream.finish();
             if (outstream.Length > maxLength)
                 throw new InvalidDataException();
             return outstream;
@@ -108,10 +108,10 @@ namespace MobileBaseCommon.Socket
         private static MemoryStream compressStream(Stream SourceStream)
         {
             MemoryStream outstream = new MemoryStream();
-            ZOutputStream InputStream =
+            ZOutputStream zStream =
                 new ZOutputStream(outstream,zlibConst.Z_DEFAULT_COMPRESSION);
-            CopyStream(SourceStream, InputStream);
-            InputStream.finish();
+            CopyStream(SourceStream, zStream);
+            zStream.finish();
             return outstream;
         }
         /// <summary>
@@ -125,11 +125,11 @@ namespace MobileBaseCommon.Socket
             {
                 using (MemoryStream compressStream = MsgProcess.compressStream(InStream))
                 {
-                    var decompressed = new byte[compressStream.Length + 4];
+                    var rarData = new byte[compressStream.Length + 4];
                     compressStream.Position = 0;
-                    compressStream.Read(decompressed, 4, (int)compressStream.Length);
-                    Buffer.BlockCopy(BitConverter.GetBytes(bytes.Length), 0, decompressed, 0, 4);
-                    return decompressed;
+                    compressStream.Read(rarData, 4, (int)compressStream.Length);
+                    Buffer.BlockCopy(BitConverter.GetBytes(bytes.Length), 0, rarData, 0, 4);
+                    return rarData;
                 }
             }
         }
@@ -144,28 +144,28 @@ namespace MobileBaseCommon.Socket
                 //复制一份
                 Queue<byte[]> quetemp = new Queue<byte[]>();
                 int nLength = buffer.Length;
-                byte[] templatebytes = new byte[nLength];
-                Buffer.BlockCopy(buffer, 0, templatebytes, 0, nLength);
+                byte[] remainbytes = new byte[nLength];
+                Buffer.BlockCopy(buffer, 0, remainbytes, 0, nLength);
 
 
                 while (nLength >= 6)
                 {
                     //包的完整度验证
-                    int iResult = BitConverter.ToInt32(templatebytes, 0) + 6;
+                    int iResult = BitConverter.ToInt32(remainbytes, 0) + 6;
                     if (iResult <= 0 || iResult > MaxPacketSize)
                         break;
-                    if (templatebytes[5] != 0)
+                    if (remainbytes[5] != 0)
                         iResult += 4;
                     iResult = ((iResult + 7) / 8) * 8;
                     if (nLength >= iResult)
                     {
                         byte[] msg = new byte[iResult];
-                        Buffer.BlockCopy(templatebytes, 0, msg, 0, iResult);
+                        Buffer.BlockCopy(remainbytes, 0, msg, 0, iResult);
                         quetemp.Enqueue(msg);
                         nLength -= iResult;
                         byte[] buftemp = new byte[nLength];
-                        Buffer.BlockCopy(templatebytes, iResult, buftemp, 0, nLength);
-                        templatebytes = buftemp;
+                        Buffer.BlockCopy(remainbytes, iResult, buftemp, 0, nLength);
+                        remainbytes = buftemp;
                     }
                     else
                     {
@@ -189,7 +189,7 @@ namespace MobileBaseCommon.Socket
                     }
                 }
 
-                return templatebytes;
+                return remainbytes;
             }
 
             return buffer;
@@ -311,9 +311,9 @@ namespace MobileBaseCommon.Socket
         //增加一个获取时间函数
         public static uint getTimeSecs()
         {
-            DateTime timestaps = DateTime.Now;
-            timestaps = timestaps.ToUniversalTime();
-            return Convert.ToUInt32((timestaps.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond);
+            DateTime timestamp = DateTime.Now;
+            timestamp = timestamp.ToUniversalTime();
+            return Convert.ToUInt32((timestamp.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond);
         }
 
         public static string BytesToString(byte[] bytes, System.Text.Encoding encode = null)
@@ -357,19 +357,17 @@ namespace MobileBaseCommon.Socket
         }
         public static byte[] DeAes(byte[] pa_btAesKey, byte[] pa_btAesIV, byte[] EnDesData)
         {
-            using (MemoryStream encryptStream = new MemoryStream())
+            using (MemoryStream decryptStream = new MemoryStream())
             {
                 Rijndael rijndael = Rijndael.Create();
 
+                using (CryptoStream stream = new CryptoStream(
+                    decryptStream, rijndael.CreateDecryptor(pa_btAesKey, pa_btAesIV), CryptoStreamMode.Write))
                 {
-                    using (CryptoStream stream = new CryptoStream(
-                        encryptStream, rijndael.CreateDecryptor(pa_btAesKey, pa_btAesIV), CryptoStreamMode.Write))
-                    {
-                        stream.Write(EnDesData, 0, EnDesData.Length);
-                        stream.FlushFinalBlock();
+                    stream.Write(EnDesData, 0, EnDesData.Length);
+                    stream.FlushFinalBlock();
 
-                        return encryptStream.ToArray();
-                    }
+                    return decryptStream.ToArray();
                 }
             }
         }
