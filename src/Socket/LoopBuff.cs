@@ -56,26 +56,26 @@ namespace MobileBaseCommon.Socket
         }
 
         //将数据放入队列
-        internal void Put(byte[] data, int offset, int datelen)
+        internal void Put(byte[] data, int offset, int datalen)
         {
             if (m_boDisposed)
                 return;
 
             ReSetPos();
 
-            int resovelde = m_buff.Length - m_recvOffSet - datelen;
+            int spaceLeft = m_buff.Length - m_recvOffSet - datalen;
 
-            if (resovelde >= 0)
+            if (spaceLeft >= 0)
             {
-                Buffer.BlockCopy(data, offset, m_buff, m_recvOffSet, datelen);
-                m_recvOffSet += datelen;
+                Buffer.BlockCopy(data, offset, m_buff, m_recvOffSet, datalen);
+                m_recvOffSet += datalen;
             }
             else
             {
-                byte[] newDatabuff = new byte[m_buff.Length + Math.Abs(resovelde)];
+                byte[] newDatabuff = new byte[m_buff.Length + Math.Abs(spaceLeft)];
                 Buffer.BlockCopy(m_buff, 0, newDatabuff, 0, m_recvOffSet);
-                Buffer.BlockCopy(data, offset, newDatabuff, m_recvOffSet, datelen);
-                m_recvOffSet += datelen;
+                Buffer.BlockCopy(data, offset, newDatabuff, m_recvOffSet, datalen);
+                m_recvOffSet += datalen;
                 m_buff = newDatabuff;
             }
         }
