@@ -319,8 +319,8 @@ namespace MobileBaseCommon.Socket
         public static string BytesToString(byte[] bytes, System.Text.Encoding encode = null)
         {
             if(encode == null)
-                return enc.GetString(bytes).Split(new char[] { (char)0 })[0];
-            return encode.GetString(bytes).Split(new char[] { (char)0 })[0];
+                return enc.GetString(bytes).Split(new char[] { '\0' })[0];
+            return encode.GetString(bytes).Split(new char[] { '\0' })[0];
         }
 
         public static byte[] StringToBytes(string str, System.Text.Encoding encode = null)

@@ -198,7 +198,7 @@ namespace MobileBaseCommon.Socket
         public void Send(stCmdBase basecmd, Boolean boRar = true)
         {
             byte[] data = null;
-            if (basecmd.getstructsize > 64 & boRar == true)
+            if (basecmd.getstructsize > 64 && boRar)
             {
                 data = basecmd.GetRarSendData();
             }
